@@ -37,7 +37,7 @@ public sealed class SoundboardPlugin : BaseUnityPlugin
     private void Awake()
     {
         Instance = this;
-        for (int slot = 0; slot < 5; slot++)
+        for (int slot = 0; slot < keys.Length; slot++)
         {
             keyConfig[slot] = Config.Bind("Soundboard", "Slot" + (slot + 1) + "Key", Defaults[slot].ToString(), "Keyboard key for this soundboard slot. Native gameplay keys are rejected.");
             soundConfig[slot] = Config.Bind("Soundboard", "Slot" + (slot + 1) + "Sound", slot == 0 ? "ja" : "none", "Only sounds shipped in the Sylarex package can be assigned.");
@@ -101,7 +101,7 @@ public sealed class SoundboardPlugin : BaseUnityPlugin
     {
         // Malformed, foreign or out-of-range payloads are dropped. The tag separates this plugin's
         // events from others that reuse code 197.
-        if (ev.Code != EventCode || jaClip == null || !(ev.CustomData is object[] data) || data.Length != 3 || !(data[0] is string tag) || tag != EventTag || !(data[1] is int viewId) || !(data[2] is byte slot) || slot >= 5) return;
+        if (ev.Code != EventCode || jaClip == null || !(ev.CustomData is object[] data) || data.Length != 3 || !(data[0] is string tag) || tag != EventTag || !(data[1] is int viewId) || !(data[2] is byte slot) || slot >= keys.Length) return;
         PhotonView view = PhotonView.Find(viewId);
         PlayerAvatar avatar = view == null ? null : view.GetComponent<PlayerAvatar>();
         // A sender may only trigger the avatar it owns. The local avatar is skipped because it
@@ -163,7 +163,7 @@ public sealed class SoundboardPlugin : BaseUnityPlugin
         // Returning true makes the patches report the expression action as not pressed. This
         // happens only when an active slot's key is bound to that same expression.
         if (Instance == null || Instance.jaClip == null || UiBlocked() || Array.IndexOf(Expressions, action) < 0) return false;
-        for (int slot = 0; slot < 5; slot++)
+        for (int slot = 0; slot < Instance.keys.Length; slot++)
             if (Instance.sounds[slot] == "ja" && !IsNativeConflict(Instance.keys[slot]) && ActionUses(Instance.keys[slot], action)) return true;
         return false;
     }
@@ -194,7 +194,7 @@ public sealed class SoundboardPlugin : BaseUnityPlugin
     private void DrawWindow(int id)
     {
         GUI.Label(new Rect(16, 30, 440, 40), "Only supplied sounds can be assigned. Weapon and item keys stay reserved.");
-        for (int slot = 0; slot < 5; slot++)
+        for (int slot = 0; slot < keys.Length; slot++)
         {
             float y = 78 + 49 * slot;
             GUI.Label(new Rect(16, y, 60, 30), "Slot " + (slot + 1));
